@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DragonKill.Launcher
+{
+    public partial class App : Application
+    {
+    }
+}
