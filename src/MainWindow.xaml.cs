@@ -120,6 +120,8 @@ namespace DragonKill.Launcher
                 {
                     // Check if an instance is already running
                     var runningProcesses = Process.GetProcessesByName("DragonKill");
+                    foreach (var running in runningProcesses)
+                        running.Dispose();
                     if (runningProcesses.Length > 0)
                     {
                         StatusText.Text = "Game is already running.";
@@ -143,6 +145,7 @@ namespace DragonKill.Launcher
                     // Fade in music and reset UI after game exits
                     gameProcess.Exited += async (s, e2) =>
                     {
+                        gameProcess.Dispose();
                         await Dispatcher.InvokeAsync(async () =>
                         {
                             StatusText.Text = "Welcome back, Tactician!";

@@ -70,9 +70,9 @@ namespace DragonKill.Launcher.Services
 
                 return isGameUpdated || isLauncherUpdated;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return false;
+                throw;
             }
         }
 
