@@ -102,7 +102,7 @@ namespace DragonKill.Launcher
 
                     StatusText.Text = "Update complete!";
                     var json = JsonSerializer.Serialize(_versionChecker.Manifest, new JsonSerializerOptions { WriteIndented = true });
-                    await File.WriteAllTextAsync(_versionChecker.manifestPath, json);
+                    await File.WriteAllTextAsync(_versionChecker.LocalManifestPath, json);
                 }
                 else
                 {

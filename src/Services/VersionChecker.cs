@@ -18,7 +18,7 @@ namespace DragonKill.Launcher.Services
 
         public ManifestData? Manifest { get; private set; }
         public ManifestData? LocalManifest { get; private set; }
-        public string manifestPath => _localManifestPath;
+        public string LocalManifestPath => _localManifestPath;
 
         public VersionChecker(SecureHttpServices http, string cdnBaseUrl, string installRoot)
         {
