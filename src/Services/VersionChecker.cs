@@ -30,50 +30,43 @@ namespace DragonKill.Launcher.Services
 
         public async Task<bool> CheckForUpdateAsync()
         {
-            try
+            Directory.CreateDirectory(_installRoot);
+            string remoteManifestUrl = _cdnBaseUrl + "/manifest.json";
+            var data = await _http.DownloadFileAsync(remoteManifestUrl);
+
+            // Strip BOM if present
+            if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
+                data = data.Skip(3).ToArray();
+
+            string json = System.Text.Encoding.UTF8.GetString(data);
+            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+            Manifest = JsonSerializer.Deserialize<ManifestData>(json, options) ?? throw new Exception("Failed to deserialize remote manifest.json");
+
+            if (File.Exists(_localManifestPath))
             {
-                Directory.CreateDirectory(_installRoot);
-                string remoteManifestUrl = _cdnBaseUrl + "/manifest.json";
-                var data = await _http.DownloadFileAsync(remoteManifestUrl);
+                string localJson = await File.ReadAllTextAsync(_localManifestPath);
+                LocalManifest = JsonSerializer.Deserialize<ManifestData>(localJson, options);
+            }
 
-                // Strip BOM if present
-                if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
-                    data = data.Skip(3).ToArray();
+            string localGameVer = LocalManifest?.Game?.Version ?? "0.0.0";
+            string remoteGameVer = Manifest?.Game?.Version ?? "0.0.0";
+            string localLauncherVer = LocalManifest?.Launcher?.Version ?? "0.0.0";
+            string remoteLauncherVer = Manifest?.Launcher?.Version ?? "0.0.0";
 
-                string json = System.Text.Encoding.UTF8.GetString(data);
-                var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                Manifest = JsonSerializer.Deserialize<ManifestData>(json, options) ?? throw new Exception("Failed to deserialize remote manifest.json");
+            bool isGameUpdated = new Version(localGameVer) < new Version(remoteGameVer);
+            bool isLauncherUpdated = new Version(localLauncherVer) < new Version(remoteLauncherVer);
 
-                if (File.Exists(_localManifestPath))
+            // Update UI
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                if (Application.Current.MainWindow is MainWindow main)
                 {
-                    string localJson = await File.ReadAllTextAsync(_localManifestPath);
-                    LocalManifest = JsonSerializer.Deserialize<ManifestData>(localJson, options);
+                    main.LauncherVersionText.Text = $"Launcher v{remoteLauncherVer}";
+                    main.GameVersionText.Text = $"Game v{remoteGameVer}";
                 }
+            });
 
-                string localGameVer = LocalManifest?.Game?.Version ?? "0.0.0";
-                string remoteGameVer = Manifest?.Game?.Version ?? "0.0.0";
-                string localLauncherVer = LocalManifest?.Launcher?.Version ?? "0.0.0";
-                string remoteLauncherVer = Manifest?.Launcher?.Version ?? "0.0.0";
-
-                bool isGameUpdated = new Version(localGameVer) < new Version(remoteGameVer);
-                bool isLauncherUpdated = new Version(localLauncherVer) < new Version(remoteLauncherVer);
-
-                // Update UI
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    if (Application.Current.MainWindow is MainWindow main)
-                    {
-                        main.LauncherVersionText.Text = $"Launcher v{remoteLauncherVer}";
-                        main.GameVersionText.Text = $"Game v{remoteGameVer}";
-                    }
-                });
-
-                return isGameUpdated || isLauncherUpdated;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return isGameUpdated || isLauncherUpdated;
         }
 
         public async Task SaveInstalledManifestAsync()
